@@ -217,7 +217,7 @@ namespace Sylebex.Plugin.Payment
             // The cart total is taken without the payment method fee, so the fee is not charged on
             // itself.
             decimal subTotal = _orderTotalCalculationService.GetShoppingCartTotal(cart, false, false).Value;
-            decimal fee = (subTotal * comission).ToDecimal();
+            decimal fee = SylebexHelper.ToDecimal(subTotal * comission);
             return fee;
         }
 

@@ -521,7 +521,7 @@ namespace Sylebex.Plugin.Payment.Controllers
                     throw new Exception(string.Format("Error in order total calculation: [Order Total: {0} {1}, Fees: {2}, Received Total: {3} {4}, Exchange Rate: {5}]",
                         amount, primaryCurrency.CurrencyCode, fees, receivedTotal, originalCurrency, conversionRate));
 
-                _sylebexApiService.SetBank(originalRequest, bankCode);
+                originalRequest.SetBank(bankCode);
 
                 processPaymentResult.NewPaymentStatus = PaymentStatus.Authorized;
                 processPaymentResult.CaptureTransactionId = transactionId;

@@ -13,6 +13,7 @@ using Nop.Core.Caching;
 using Nop.Services.Logging;
 using System.Security.Cryptography;
 using Sylebex.Plugin.Payment.Models;
+using InstallmentInfo = Sylebex.Plugin.Payment.Services.Data.InstallmentInfo;
 
 
 namespace Sylebex.Plugin.Payment.Services

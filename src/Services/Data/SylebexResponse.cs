@@ -16,7 +16,7 @@ namespace Sylebex.Plugin.Payment.Services.Data
         public DateTime Time { get; protected set; }
         public string RawContent { get; protected set; }
         public string Html { get; protected set; }
-        public Object JsonObject { get; protected set; }
+        public dynamic JsonObject { get; protected set; }
 
         /// <summary>
         /// Never throws: any failure while reading the reply yields Success false, Status "Error",

@@ -1,0 +1,228 @@
+// Stand-in for the shop platform (Nop.Core.Infrastructure, Nop.Core.Plugins): the engine that builds the
+// Autofac container as the shop does, the type finder, and the plug-in descriptors and installed marks.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using Autofac;
+using Nop.Core.Infrastructure.DependencyManagement;
+using Nop.Core.Plugins;
+
+namespace Nop.Core.Infrastructure
+{
+    public interface ITypeFinder
+    {
+        IEnumerable<Type> FindClassesOfType<T>();
+        IEnumerable<Type> FindClassesOfType(Type assignTypeFrom);
+    }
+
+    /// <summary>Finds types in the assemblies of the application folder (and its bin folder).</summary>
+    public class AppDomainTypeFinder : ITypeFinder
+    {
+        public AppDomainTypeFinder()
+        {
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (var dir in new[] { baseDir, Path.Combine(baseDir, "bin") }.Where(Directory.Exists))
+                foreach (var file in Directory.GetFiles(dir, "*.dll"))
+                {
+                    try { Assembly.Load(AssemblyName.GetAssemblyName(file)); }
+                    catch (Exception) { }
+                }
+        }
+
+        public IEnumerable<Type> FindClassesOfType<T>()
+        {
+            return FindClassesOfType(typeof(T));
+        }
+
+        public IEnumerable<Type> FindClassesOfType(Type assignTypeFrom)
+        {
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            {
+                Type[] types;
+                try { types = assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+                catch (Exception) { continue; }
+                foreach (var t in types)
+                    if (assignTypeFrom.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition)
+                        yield return t;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Builds one container: every IDependencyRegistrar found, lower Order first (the host's own has Order 0).
+    /// Within a web request, services come from that request's lifetime scope.
+    /// </summary>
+    public class NopEngine
+    {
+        private const string ScopeKey = "nop.lifetimescope";
+
+        public IContainer Container { get; private set; }
+
+        public void Initialize()
+        {
+            System.Data.Entity.DbConfiguration.SetConfiguration(new Nop.Data.PostgreSqlDbConfiguration());
+            var typeFinder = new AppDomainTypeFinder();
+            var builder = new ContainerBuilder();
+            var registrars = typeFinder.FindClassesOfType<IDependencyRegistrar>()
+                .Select(t => (IDependencyRegistrar)Activator.CreateInstance(t))
+                .OrderBy(r => r.Order);
+            foreach (var registrar in registrars)
+                registrar.Register(builder, typeFinder);
+            Container = builder.Build();
+        }
+
+        public ILifetimeScope Scope
+        {
+            get { return HttpContext.Current?.Items[ScopeKey] as ILifetimeScope ?? Container; }
+        }
+
+        /// <summary>Starts the lifetime scope of the current request; the host disposes it when the request ends.</summary>
+        public ILifetimeScope BeginRequestScope()
+        {
+            var scope = Container.BeginLifetimeScope();
+            HttpContext.Current.Items[ScopeKey] = scope;
+            return scope;
+        }
+
+        public T Resolve<T>()
+        {
+            return Scope.Resolve<T>();
+        }
+
+        public object Resolve(Type type)
+        {
+            return Scope.Resolve(type);
+        }
+    }
+
+    public static class EngineContext
+    {
+        public static NopEngine Current { get; private set; }
+
+        public static NopEngine Initialize(bool forceRecreate)
+        {
+            if (Current == null || forceRecreate)
+            {
+                var engine = new NopEngine();
+                engine.Initialize();
+                Current = engine;
+            }
+            return Current;
+        }
+    }
+}
+
+namespace Nop.Core.Infrastructure.DependencyManagement
+{
+    public interface IDependencyRegistrar
+    {
+        void Register(ContainerBuilder builder, ITypeFinder typeFinder);
+        int Order { get; }
+    }
+}
+
+namespace Nop.Core.Plugins
+{
+    public interface IPlugin
+    {
+        PluginDescriptor PluginDescriptor { get; set; }
+        void Install();
+        void Uninstall();
+    }
+
+    public abstract class BasePlugin : IPlugin
+    {
+        public virtual PluginDescriptor PluginDescriptor { get; set; }
+
+        public virtual void Install()
+        {
+            PluginManager.MarkPluginAsInstalled(PluginDescriptor.SystemName, true);
+        }
+
+        public virtual void Uninstall()
+        {
+            PluginManager.MarkPluginAsInstalled(PluginDescriptor.SystemName, false);
+        }
+    }
+
+    public class PluginDescriptor
+    {
+        public string Group { get; set; }
+        public string FriendlyName { get; set; }
+        public string SystemName { get; set; }
+        public string Version { get; set; }
+        public string FileName { get; set; }
+        public int DisplayOrder { get; set; }
+        public Type PluginType { get; set; }
+        public bool Installed { get { return PluginManager.IsInstalled(SystemName); } }
+    }
+
+    /// <summary>
+    /// Reads the plug-ins' Description.txt files (in the application folder and under Plugins/) and keeps
+    /// the installed marks in App_Data/InstalledPlugins.txt.
+    /// </summary>
+    public static class PluginManager
+    {
+        private static string InstalledFile
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "InstalledPlugins.txt"); }
+        }
+
+        private static List<string> ReadInstalled()
+        {
+            return File.Exists(InstalledFile) ? File.ReadAllLines(InstalledFile).Where(l => l.Trim().Length > 0).ToList() : new List<string>();
+        }
+
+        public static bool IsInstalled(string systemName)
+        {
+            return ReadInstalled().Contains(systemName, StringComparer.OrdinalIgnoreCase);
+        }
+
+        public static void MarkPluginAsInstalled(string systemName, bool installed)
+        {
+            var names = ReadInstalled().Where(n => !n.Equals(systemName, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (installed)
+                names.Add(systemName);
+            Directory.CreateDirectory(Path.GetDirectoryName(InstalledFile));
+            File.WriteAllLines(InstalledFile, names);
+        }
+
+        public static IList<PluginDescriptor> ReadDescriptors()
+        {
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var files = new List<string>();
+            if (File.Exists(Path.Combine(baseDir, "Description.txt")))
+                files.Add(Path.Combine(baseDir, "Description.txt"));
+            if (Directory.Exists(Path.Combine(baseDir, "Plugins")))
+                files.AddRange(Directory.GetFiles(Path.Combine(baseDir, "Plugins"), "Description.txt", SearchOption.AllDirectories));
+
+            var result = new List<PluginDescriptor>();
+            foreach (var file in files)
+            {
+                var values = File.ReadAllLines(file).Where(l => l.Contains(':'))
+                    .ToDictionary(l => l.Substring(0, l.IndexOf(':')).Trim(), l => l.Substring(l.IndexOf(':') + 1).Trim(), StringComparer.OrdinalIgnoreCase);
+                var descriptor = new PluginDescriptor
+                {
+                    Group = values.ContainsKey("Group") ? values["Group"] : null,
+                    FriendlyName = values["FriendlyName"],
+                    SystemName = values["SystemName"],
+                    Version = values.ContainsKey("Version") ? values["Version"] : null,
+                    FileName = values["FileName"],
+                    DisplayOrder = values.ContainsKey("DisplayOrder") ? int.Parse(values["DisplayOrder"]) : 0
+                };
+                if (result.Any(d => d.SystemName == descriptor.SystemName))
+                    continue;
+                var assemblyName = Path.GetFileNameWithoutExtension(descriptor.FileName);
+                var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == assemblyName)
+                    ?? Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(file), descriptor.FileName));
+                descriptor.PluginType = assembly.GetTypes().First(t => typeof(IPlugin).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract);
+                result.Add(descriptor);
+            }
+            return result;
+        }
+    }
+}
