@@ -39,7 +39,9 @@ namespace Nop.Core.Infrastructure
 
         public IEnumerable<Type> FindClassesOfType(Type assignTypeFrom)
         {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            // The framework's and the tools' assemblies hold no types of the shop's or its plug-ins'.
+            var skip = new System.Text.RegularExpressions.Regex("^(System|mscorlib|Microsoft|Mono|xunit|testhost|Autofac|EntityFramework|Npgsql|FluentValidation|Newtonsoft)");
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !skip.IsMatch(a.GetName().Name)))
             {
                 Type[] types;
                 try { types = assembly.GetTypes(); }

@@ -48,7 +48,11 @@ namespace Nop.Data
     <Type Name='int4' PrimitiveTypeKind='Int32' />
     <Type Name='uuid' PrimitiveTypeKind='Guid' />
     <Type Name='bool' PrimitiveTypeKind='Boolean' />
-    <Type Name='timestamp' PrimitiveTypeKind='DateTime' />
+    <Type Name='timestamp' PrimitiveTypeKind='DateTime'>
+      <FacetDescriptions>
+        <Precision Minimum='0' Maximum='6' DefaultValue='6' Constant='false' />
+      </FacetDescriptions>
+    </Type>
     <Type Name='text' PrimitiveTypeKind='String'>
       <FacetDescriptions>
         <MaxLength Minimum='1' Maximum='10485760' DefaultValue='10485760' Constant='false' />

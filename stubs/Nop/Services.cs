@@ -89,11 +89,16 @@ namespace Nop.Services
             builder.RegisterType<OrderTotalCalculationService>().As<IOrderTotalCalculationService>().InstancePerLifetimeScope();
             builder.RegisterType<PlainServices>().AsImplementedInterfaces().InstancePerLifetimeScope();
 
+            foreach (var type in typeFinder.FindClassesOfType<System.Web.Mvc.IController>())
+                builder.RegisterType(type).InstancePerLifetimeScope();
+
             foreach (var type in typeFinder.FindClassesOfType<ISettings>())
             {
                 var settingsType = type;
-                builder.Register(c => c.Resolve<ISettingService>().LoadSetting(settingsType, c.Resolve<IStoreContext>().CurrentStore.Id))
+                var registration = Autofac.Builder.RegistrationBuilder
+                    .ForDelegate(settingsType, (c, p) => c.Resolve<ISettingService>().LoadSetting(settingsType, c.Resolve<IStoreContext>().CurrentStore.Id))
                     .As(settingsType).InstancePerLifetimeScope();
+                builder.RegisterCallback(cr => cr.Register(Autofac.Builder.RegistrationBuilder.CreateRegistration(registration)));
             }
 
             foreach (var descriptor in PluginManager.ReadDescriptors())
