@@ -1,5 +1,12 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Sylebex.Gateway;
+using Sylebex.Plugin.Payment.Controllers;
 using System.Linq;
 using System.Web;
 using System.Web.SessionState;
@@ -31,6 +38,8 @@ namespace Sylebex.Plugin.Payment.Tests
             // Mono's System.Web needs the application path outside a web server.
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            // Outside a web server, Mono reads the web request prefixes only while no request is current.
+            WebRequest.Create("http://localhost/");
             EngineContext.Initialize(false);
         }
 
@@ -47,11 +56,83 @@ namespace Sylebex.Plugin.Payment.Tests
         /// <summary>Starts a request with a new session and its lifetime scope; disposing ends the scope.</summary>
         public static IDisposable Request()
         {
-            var context = new HttpContext(new HttpRequest("", "http://localhost/checkout", ""), new HttpResponse(new StringWriter()));
+            var context = new HttpContext(new WorkerRequest());
             SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(Guid.NewGuid().ToString(),
                 new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             HttpContext.Current = context;
             return EngineContext.Current.BeginRequestScope();
+        }
+
+        /// <summary>The gateway replacement, started once on a free loopback port.</summary>
+        public static readonly Lazy<GatewayServer> Gateway = new Lazy<GatewayServer>(() =>
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new GatewayServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gateway.json"));
+            server.Start(port);
+            return server;
+        });
+
+        /// <summary>Settings pointing at the gateway replacement with its demo merchant.</summary>
+        public static SylebexSettings GatewaySettings(bool enableInstallment = true)
+        {
+            var settings = new SylebexSettings { ApiEndpoint = Gateway.Value.Url, ApiUsername = "demo-merchant", ApiPassword = "demo-secret", EnableInstallment = enableInstallment };
+            SaveSettings(settings);
+            return settings;
+        }
+
+        /// <summary>The plug-in's controller as the container builds it, given the request's form.</summary>
+        public static SylebexController Controller(NameValueCollection form = null)
+        {
+            var controller = Resolve<SylebexController>();
+            var context = new FormContext(HttpContext.Current, form ?? new NameValueCollection());
+            controller.ControllerContext = new ControllerContext(context, new RouteData(), controller);
+            return controller;
+        }
+
+        /// <summary>A request from 127.0.0.1 for /checkout of the application in the test folder.</summary>
+        private class WorkerRequest : System.Web.Hosting.SimpleWorkerRequest
+        {
+            public WorkerRequest() : base("/", AppDomain.CurrentDomain.BaseDirectory, "checkout", "", new StringWriter())
+            {
+            }
+
+            public override string MapPath(string virtualPath)
+            {
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, (virtualPath ?? "").TrimStart('~', '/'));
+            }
+        }
+
+        private class FormContext : HttpContextWrapper
+        {
+            private readonly HttpRequestBase _request;
+
+            public FormContext(HttpContext context, NameValueCollection form) : base(context)
+            {
+                _request = new FormRequest(context.Request, form);
+            }
+
+            public override HttpRequestBase Request
+            {
+                get { return _request; }
+            }
+        }
+
+        private class FormRequest : HttpRequestWrapper
+        {
+            private readonly NameValueCollection _form;
+
+            public FormRequest(HttpRequest request, NameValueCollection form) : base(request)
+            {
+                _form = form;
+            }
+
+            public override NameValueCollection Form
+            {
+                get { return _form; }
+            }
         }
 
         public static void SaveSettings(SylebexSettings settings)
