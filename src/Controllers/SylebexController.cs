@@ -313,7 +313,7 @@ namespace Sylebex.Plugin.Payment.Controllers
             model.CardholderName = values["CardholderName"];
             model.CardNumber = values["CardNumber"];
             model.CardCode = values["CardCode"];
-            model.Installment = int.Parse(values["Installments"] ?? "1");
+            model.Installment = int.Parse(values["Installment"] ?? "1");
             model.Settings = settings;
             model.Use3D = _sylebexSettings.Force3DSecure || _sylebexSettings.Enable3DSecure;
 
@@ -602,6 +602,11 @@ namespace Sylebex.Plugin.Payment.Controllers
         public ActionResult Test()
         {
             return PaymentInfo();
+        }
+
+        public ActionResult OrderFail()
+        {
+            return Content(_localizationService.GetResource("Sylebex.FailMessage"));
         }
         #endregion
 

@@ -90,6 +90,13 @@ namespace Nop.Core.Infrastructure
             return scope;
         }
 
+        /// <summary>Ends the lifetime scope of the current request.</summary>
+        public void EndRequestScope()
+        {
+            (HttpContext.Current?.Items[ScopeKey] as IDisposable)?.Dispose();
+            HttpContext.Current?.Items.Remove(ScopeKey);
+        }
+
         public T Resolve<T>()
         {
             return Scope.Resolve<T>();

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Sylebex.Example.ShopApplication" Language="C#" %>
