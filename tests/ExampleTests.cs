@@ -109,7 +109,7 @@ namespace Sylebex.Plugin.Payment.Tests
         }
 
         /// <summary>Through the bank's page of a 3-D Secure checkout: the fields that the gateway posts back to the shop.</summary>
-        private Dictionary<string, string> Verify3D()
+        private Dictionary<string, string> Verify3D(string decision = "confirm")
         {
             var placed = PlaceOrder();
             Assert.Equal(HttpStatusCode.Found, placed.StatusCode);
@@ -117,7 +117,7 @@ namespace Sylebex.Plugin.Payment.Tests
             var bankPage = Get("Sylebex/SecureRequest");
             var confirmUrl = Regex.Match(bankPage, "action=\"([^\"]+)\"").Groups[1].Value;
             Assert.StartsWith(_shop.GatewayUrl, confirmUrl);
-            var returnPage = new HttpClient().PostAsync(confirmUrl, new FormUrlEncodedContent(new Dictionary<string, string> { ["decision"] = "confirm" })).Result.Content.ReadAsStringAsync().Result;
+            var returnPage = new HttpClient().PostAsync(confirmUrl, new FormUrlEncodedContent(new Dictionary<string, string> { ["decision"] = decision })).Result.Content.ReadAsStringAsync().Result;
             Assert.Contains("action=\"" + _shop.Url + "Sylebex/SecureResponse\"", returnPage);
             return Fields(returnPage);
         }
@@ -179,6 +179,18 @@ namespace Sylebex.Plugin.Payment.Tests
             Assert.Contains("Sorry, we can not complete your request. Please try again.", Get("checkout"));
             var order = Regex.Match(Get("Admin/Orders"), "<tr data-guid=\"" + fields["passive_data"] + "\">.*?</tr>").Value;
             Assert.Contains("<td class=\"payment-status\">Pending</td>", order);
+        }
+
+        [Fact]
+        public void SecurePayment_DeclinedAtTheBank_CancelsTheOrderAndGoesBackToCheckout()
+        {
+            Configure();
+            var fields = Verify3D("decline");
+            Assert.Equal("0", fields["status"]);
+            Assert.Equal("/checkout", Post("Sylebex/SecureResponse", fields).Headers.Location.ToString());
+            var order = Regex.Match(Get("Admin/Orders"), "<tr data-guid=\"" + fields["passive_data"] + "\">.*?</tr>").Value;
+            Assert.Contains("<td class=\"order-status\">Cancelled</td>", order);
+            Assert.Contains("Sorry, we can not complete your request. Please try again.", Get("checkout"));
         }
 
         [Fact]
