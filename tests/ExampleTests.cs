@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Npgsql;
 using Xunit;
@@ -26,10 +25,7 @@ namespace Sylebex.Plugin.Payment.Tests
             ConnectionString = File.ReadAllLines(Path.Combine(dir.FullName, "example", "App_Data", "Settings.txt"))
                 .Single(l => l.StartsWith("DataConnectionString:")).Substring("DataConnectionString:".Length).Trim();
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = Shop.FreePort();
             Url = "http://127.0.0.1:" + port + "/";
             GatewayUrl = "http://127.0.0.1:" + (port + 1) + "/";
             Run(port.ToString());

@@ -63,15 +63,21 @@ namespace Sylebex.Plugin.Payment.Tests
             return EngineContext.Current.BeginRequestScope();
         }
 
-        /// <summary>The gateway replacement, started once on a free loopback port.</summary>
-        public static readonly Lazy<GatewayServer> Gateway = new Lazy<GatewayServer>(() =>
+        /// <summary>A loopback port that nothing listens on now.</summary>
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        /// <summary>The gateway replacement, started once on a free loopback port.</summary>
+        public static readonly Lazy<GatewayServer> Gateway = new Lazy<GatewayServer>(() =>
+        {
             var server = new GatewayServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gateway.json"));
-            server.Start(port);
+            server.Start(FreePort());
             return server;
         });
 

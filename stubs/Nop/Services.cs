@@ -42,7 +42,7 @@ namespace Nop.Services
             Stores.Add(new Store { Id = 1, Name = "Shop" });
             Languages.Add(new Language { Id = 1, UniqueSeoCode = "en" });
             Currencies.Add(new Currency { Id = 1, CurrencyCode = "USD", Rate = 1 });
-            Settings["currencysettings.primarystorecurrencyid|0"] = "1";
+            Settings[SettingService.Key("CurrencySettings.PrimaryStoreCurrencyId", 0)] = "1";
             CurrentStore = Stores[0];
             WorkingLanguage = Languages[0];
             WorkingCurrency = Currencies[0];
@@ -153,7 +153,7 @@ namespace Nop.Services.Configuration
             this._data = data;
         }
 
-        private static string Key(string name, int storeId)
+        internal static string Key(string name, int storeId)
         {
             return name.ToLowerInvariant() + "|" + storeId;
         }
