@@ -253,6 +253,7 @@ namespace Sylebex.Plugin.Payment.Tests
             Assert.False(Use3D("411111", false, s => s.Force3DForDebit = true));
             Assert.True(Use3D("411111", true, s => s.Enable3DSecure = true));
             Assert.False(Use3D("411111", true, s => { }));
+            Assert.True(Use3D("378282", true, s => s.Enable3DSecure = true));
         }
     }
 }

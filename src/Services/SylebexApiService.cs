@@ -428,9 +428,7 @@ namespace Sylebex.Plugin.Payment.Services
             if (_sylebexSettings.Force3DSecure)
                 return true;
             var card = GetCardInfo(bin);
-            // card.Type is null when the lookup failed or no BIN is stored, and ToLower then
-            // throws.
-            if ((card.Type.ToLower() == "debit") && (_sylebexSettings.Force3DForDebit))
+            if ((card.Type?.ToLower() == "debit") && (_sylebexSettings.Force3DForDebit))
                 return true;
             return (enable3d && _sylebexSettings.Enable3DSecure);
         }
