@@ -23,7 +23,7 @@ namespace Sylebex.Example
     {
         protected void Application_Start()
         {
-            var engine = EngineContext.Initialize(false);
+            var engine = EngineContext.Initialize();
             DependencyResolver.SetResolver(new EngineDependencyResolver());
 
             var routes = RouteTable.Routes;

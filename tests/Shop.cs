@@ -40,7 +40,7 @@ namespace Sylebex.Plugin.Payment.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             // Outside a web server, Mono reads the web request prefixes only while no request is current.
             WebRequest.Create("http://localhost/");
-            EngineContext.Initialize(false);
+            EngineContext.Initialize();
         }
 
         public static ShopData Data

@@ -13,7 +13,6 @@ using Nop.Core.Domain.Stores;
 
 namespace Nop.Core
 {
-    [Serializable]
     public abstract class BaseEntity
     {
         public int Id { get; set; }
@@ -21,9 +20,9 @@ namespace Nop.Core
 
     public interface IWorkContext
     {
-        Customer CurrentCustomer { get; set; }
-        Currency WorkingCurrency { get; set; }
-        Language WorkingLanguage { get; set; }
+        Customer CurrentCustomer { get; }
+        Currency WorkingCurrency { get; }
+        Language WorkingLanguage { get; }
     }
 
     public interface IStoreContext
@@ -61,10 +60,7 @@ namespace Nop.Core.Data
 
 namespace Nop.Core.Domain.Stores
 {
-    public class Store : BaseEntity
-    {
-        public string Name { get; set; }
-    }
+    public class Store : BaseEntity { }
 }
 
 namespace Nop.Core.Domain.Localization
@@ -91,7 +87,6 @@ namespace Nop.Core.Domain.Logging
 
 namespace Nop.Core.Domain.Common
 {
-    [Serializable]
     public class Address : BaseEntity
     {
         public string FirstName { get; set; }

@@ -1,7 +1,6 @@
 // Stand-in for the shop platform (Nop.Data): the data settings file, the context contract, the EF
 // repository and the plug-in table drop, written from the plug-in's callers.
 using System;
-using System.Collections.Generic;
 using System.Data.Entity;
 using System.IO;
 using System.Linq;
@@ -14,12 +13,6 @@ namespace Nop.Data
     {
         IDbSet<TEntity> Set<TEntity>() where TEntity : BaseEntity;
         int SaveChanges();
-        IList<TEntity> ExecuteStoredProcedureList<TEntity>(string commandText, params object[] parameters) where TEntity : BaseEntity, new();
-        IEnumerable<TElement> SqlQuery<TElement>(string sql, params object[] parameters);
-        int ExecuteSqlCommand(string sql, int? timeout = null, params object[] parameters);
-        void Detach(object entity);
-        bool ProxyCreationEnabled { get; set; }
-        bool AutoDetectChangesEnabled { get; set; }
     }
 
     public class EfRepository<T> : IRepository<T> where T : BaseEntity
@@ -48,8 +41,6 @@ namespace Nop.Data
 
         public void Insert(T entity)
         {
-            if (entity == null)
-                throw new ArgumentNullException("entity");
             Entities.Add(entity);
             _context.SaveChanges();
         }
@@ -57,8 +48,6 @@ namespace Nop.Data
         /// <summary>Saves the entity's changes; one that the context does not track is attached as modified.</summary>
         public void Update(T entity)
         {
-            if (entity == null)
-                throw new ArgumentNullException("entity");
             var entry = ((DbContext)_context).Entry(entity);
             if (entry.State == EntityState.Detached)
             {

@@ -8,14 +8,12 @@ using System.Reflection;
 using System.Web;
 using Autofac;
 using Nop.Core.Infrastructure.DependencyManagement;
-using Nop.Core.Plugins;
 
 namespace Nop.Core.Infrastructure
 {
     public interface ITypeFinder
     {
         IEnumerable<Type> FindClassesOfType<T>();
-        IEnumerable<Type> FindClassesOfType(Type assignTypeFrom);
     }
 
     /// <summary>Finds types in the assemblies of the application folder (and its bin folder).</summary>
@@ -112,9 +110,9 @@ namespace Nop.Core.Infrastructure
     {
         public static NopEngine Current { get; private set; }
 
-        public static NopEngine Initialize(bool forceRecreate)
+        public static NopEngine Initialize()
         {
-            if (Current == null || forceRecreate)
+            if (Current == null)
             {
                 var engine = new NopEngine();
                 engine.Initialize();
@@ -160,12 +158,8 @@ namespace Nop.Core.Plugins
 
     public class PluginDescriptor
     {
-        public string Group { get; set; }
-        public string FriendlyName { get; set; }
         public string SystemName { get; set; }
-        public string Version { get; set; }
         public string FileName { get; set; }
-        public int DisplayOrder { get; set; }
         public Type PluginType { get; set; }
         public bool Installed { get { return PluginManager.IsInstalled(SystemName); } }
     }
@@ -216,18 +210,11 @@ namespace Nop.Core.Plugins
                     .ToDictionary(l => l.Substring(0, l.IndexOf(':')).Trim(), l => l.Substring(l.IndexOf(':') + 1).Trim(), StringComparer.OrdinalIgnoreCase);
                 var descriptor = new PluginDescriptor
                 {
-                    Group = values.ContainsKey("Group") ? values["Group"] : null,
-                    FriendlyName = values["FriendlyName"],
                     SystemName = values["SystemName"],
-                    Version = values.ContainsKey("Version") ? values["Version"] : null,
-                    FileName = values["FileName"],
-                    DisplayOrder = values.ContainsKey("DisplayOrder") ? int.Parse(values["DisplayOrder"]) : 0
+                    FileName = values["FileName"]
                 };
-                if (result.Any(d => d.SystemName == descriptor.SystemName))
-                    continue;
                 var assemblyName = Path.GetFileNameWithoutExtension(descriptor.FileName);
-                var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == assemblyName)
-                    ?? Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(file), descriptor.FileName));
+                var assembly = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == assemblyName);
                 descriptor.PluginType = assembly.GetTypes().First(t => typeof(IPlugin).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract);
                 result.Add(descriptor);
             }

@@ -210,32 +210,20 @@ namespace Nop.Services.Orders
 
 namespace Nop.Services.Payments
 {
-    public enum PaymentMethodType { Unknown = 0, Standard = 10, Redirection = 15, Button = 20 }
+    public enum PaymentMethodType { Standard = 10 }
 
-    public enum RecurringPaymentType { NotSupported = 0, Manual = 10, Automatic = 20 }
+    public enum RecurringPaymentType { Manual = 10 }
 
     public interface IPaymentMethod : IPlugin
     {
         ProcessPaymentResult ProcessPayment(ProcessPaymentRequest processPaymentRequest);
         void PostProcessPayment(PostProcessPaymentRequest postProcessPaymentRequest);
-        bool HidePaymentMethod(IList<ShoppingCartItem> cart);
         decimal GetAdditionalHandlingFee(IList<ShoppingCartItem> cart);
-        CapturePaymentResult Capture(CapturePaymentRequest capturePaymentRequest);
         RefundPaymentResult Refund(RefundPaymentRequest refundPaymentRequest);
         VoidPaymentResult Void(VoidPaymentRequest voidPaymentRequest);
-        ProcessPaymentResult ProcessRecurringPayment(ProcessPaymentRequest processPaymentRequest);
-        CancelRecurringPaymentResult CancelRecurringPayment(CancelRecurringPaymentRequest cancelPaymentRequest);
-        bool CanRePostProcessPayment(Order order);
         void GetConfigurationRoute(out string actionName, out string controllerName, out RouteValueDictionary routeValues);
         void GetPaymentInfoRoute(out string actionName, out string controllerName, out RouteValueDictionary routeValues);
         Type GetControllerType();
-        bool SupportCapture { get; }
-        bool SupportPartiallyRefund { get; }
-        bool SupportRefund { get; }
-        bool SupportVoid { get; }
-        RecurringPaymentType RecurringPaymentType { get; }
-        PaymentMethodType PaymentMethodType { get; }
-        bool SkipPaymentInfo { get; }
     }
 
     public interface IPaymentService
@@ -263,13 +251,10 @@ namespace Nop.Services.Payments
 
         public string GetMaskedCreditCardNumber(string creditCardNumber)
         {
-            if (string.IsNullOrEmpty(creditCardNumber) || creditCardNumber.Length <= 4)
-                return creditCardNumber;
             return new string('*', creditCardNumber.Length - 4) + creditCardNumber.Substring(creditCardNumber.Length - 4);
         }
     }
 
-    [Serializable]
     public class ProcessPaymentRequest
     {
         public int StoreId { get; set; }
@@ -330,17 +315,11 @@ namespace Nop.Services.Payments
         public PaymentStatus NewPaymentStatus { get; set; } = PaymentStatus.Pending;
     }
 
-    public class CapturePaymentRequest
-    {
-        public Order Order { get; set; }
-    }
+    public class CapturePaymentRequest { }
 
     public class CapturePaymentResult : PaymentResult { }
 
-    public class CancelRecurringPaymentRequest
-    {
-        public Order Order { get; set; }
-    }
+    public class CancelRecurringPaymentRequest { }
 
     public class CancelRecurringPaymentResult : PaymentResult { }
 }

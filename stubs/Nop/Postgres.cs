@@ -3,7 +3,6 @@
 // produce (a filtered query with a limit, an insert returning the key, an update), values always as
 // parameters, and the CREATE TABLE script. It does nothing more than these jobs need.
 using System;
-using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Entity;
 using System.Data.Entity.Core.Common;
@@ -89,16 +88,13 @@ namespace Nop.Data
                     return TypeUsage.CreateDefaultTypeUsage(StoreTypeNameToStorePrimitiveType["timestamp"]);
                 case PrimitiveTypeKind.String:
                     var text = StoreTypeNameToStorePrimitiveType["text"];
-                    if (edmType.Facets.TryGetValue("MaxLength", false, out var maxLength) && !maxLength.IsUnbounded && maxLength.Value != null)
+                    var maxLength = edmType.Facets["MaxLength"];
+                    if (!maxLength.IsUnbounded)
                         return TypeUsage.CreateStringTypeUsage(text, true, false, (int)maxLength.Value);
                     return TypeUsage.CreateStringTypeUsage(text, true, false);
                 case PrimitiveTypeKind.Decimal:
-                    byte precision = 18, scale = 2;
-                    if (edmType.Facets.TryGetValue("Precision", false, out var p) && p.Value != null)
-                        precision = (byte)p.Value;
-                    if (edmType.Facets.TryGetValue("Scale", false, out var s) && s.Value != null)
-                        scale = (byte)s.Value;
-                    return TypeUsage.CreateDecimalTypeUsage(StoreTypeNameToStorePrimitiveType["numeric"], precision, scale);
+                    return TypeUsage.CreateDecimalTypeUsage(StoreTypeNameToStorePrimitiveType["numeric"],
+                        (byte)edmType.Facets["Precision"].Value, (byte)edmType.Facets["Scale"].Value);
                 default:
                     throw new NotSupportedException("No PostgreSQL type for " + kind);
             }
@@ -164,9 +160,9 @@ namespace Nop.Data
             switch (property.TypeName)
             {
                 case "text":
-                    return property.IsMaxLength || property.MaxLength == null ? "text" : "varchar(" + property.MaxLength + ")";
+                    return property.IsMaxLength ? "text" : "varchar(" + property.MaxLength + ")";
                 case "numeric":
-                    return "numeric(" + (property.Precision ?? 18) + "," + (property.Scale ?? 2) + ")";
+                    return "numeric(" + property.Precision + "," + property.Scale + ")";
                 default:
                     return property.TypeName;
             }
@@ -188,7 +184,6 @@ namespace Nop.Data
             switch (((PrimitiveType)type.EdmType).PrimitiveTypeKind)
             {
                 case PrimitiveTypeKind.Int32: return System.Data.DbType.Int32;
-                case PrimitiveTypeKind.Int64: return System.Data.DbType.Int64;
                 case PrimitiveTypeKind.Guid: return System.Data.DbType.Guid;
                 case PrimitiveTypeKind.Boolean: return System.Data.DbType.Boolean;
                 case PrimitiveTypeKind.Decimal: return System.Data.DbType.Decimal;
@@ -285,31 +280,10 @@ namespace Nop.Data
                     return "@" + name;
                 case DbNullExpression _:
                     return "NULL";
-                case DbIsNullExpression isNull:
-                    return "(" + Scalar(isNull.Argument) + " IS NULL)";
-                case DbNotExpression not:
-                    return "(NOT " + Scalar(not.Argument) + ")";
-                case DbAndExpression and:
-                    return "(" + Scalar(and.Left) + " AND " + Scalar(and.Right) + ")";
-                case DbOrExpression or:
-                    return "(" + Scalar(or.Left) + " OR " + Scalar(or.Right) + ")";
-                case DbComparisonExpression comparison:
-                    return "(" + Scalar(comparison.Left) + " " + Operator(comparison.ExpressionKind) + " " + Scalar(comparison.Right) + ")";
+                case DbComparisonExpression comparison when comparison.ExpressionKind == DbExpressionKind.Equals:
+                    return "(" + Scalar(comparison.Left) + " = " + Scalar(comparison.Right) + ")";
                 default:
                     throw new NotSupportedException(expression.ExpressionKind.ToString());
-            }
-        }
-
-        private static string Operator(DbExpressionKind kind)
-        {
-            switch (kind)
-            {
-                case DbExpressionKind.Equals: return "=";
-                case DbExpressionKind.NotEquals: return "<>";
-                case DbExpressionKind.LessThan: return "<";
-                case DbExpressionKind.LessThanOrEquals: return "<=";
-                case DbExpressionKind.GreaterThan: return ">";
-                default: return ">=";
             }
         }
     }

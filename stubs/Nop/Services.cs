@@ -39,17 +39,15 @@ namespace Nop.Services
     {
         public ShopData()
         {
-            Stores.Add(new Store { Id = 1, Name = "Shop" });
-            Languages.Add(new Language { Id = 1, UniqueSeoCode = "en" });
-            Currencies.Add(new Currency { Id = 1, CurrencyCode = "USD", Rate = 1 });
+            Stores.Add(new Store { Id = 1 });
+            Currencies.Add(new Currency { Id = 1, CurrencyCode = "USD" });
             Settings[SettingService.Key("CurrencySettings.PrimaryStoreCurrencyId", 0)] = "1";
             CurrentStore = Stores[0];
-            WorkingLanguage = Languages[0];
+            WorkingLanguage = new Language { Id = 1, UniqueSeoCode = "en" };
             WorkingCurrency = Currencies[0];
         }
 
         public List<Store> Stores { get; } = new List<Store>();
-        public List<Language> Languages { get; } = new List<Language>();
         public List<Currency> Currencies { get; } = new List<Currency>();
         public List<Customer> Customers { get; } = new List<Customer>();
         public List<Order> Orders { get; } = new List<Order>();
@@ -411,7 +409,7 @@ namespace Nop.Services.Logging
 {
     public interface ILogger
     {
-        Log InsertLog(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
+        Log InsertLog(LogLevel logLevel, string shortMessage, string fullMessage);
     }
 
     public class Logger : ILogger
@@ -423,7 +421,7 @@ namespace Nop.Services.Logging
             this._data = data;
         }
 
-        public Log InsertLog(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null)
+        public Log InsertLog(LogLevel logLevel, string shortMessage, string fullMessage)
         {
             var log = new Log { LogLevel = logLevel, ShortMessage = shortMessage, FullMessage = fullMessage };
             lock (_data.Logs)
@@ -437,14 +435,14 @@ namespace Nop.Services.Logging
 
     public static class LoggingExtensions
     {
-        public static void Information(this ILogger logger, string message, Exception exception = null)
+        public static void Information(this ILogger logger, string message)
         {
-            logger.InsertLog(LogLevel.Information, message, exception?.ToString() ?? "");
+            logger.InsertLog(LogLevel.Information, message, "");
         }
 
-        public static void Error(this ILogger logger, string message, Exception exception = null)
+        public static void Error(this ILogger logger, string message)
         {
-            logger.InsertLog(LogLevel.Error, message, exception?.ToString() ?? "");
+            logger.InsertLog(LogLevel.Error, message, "");
         }
 
         public static void Fatal(this ILogger logger, string message, Exception exception = null)

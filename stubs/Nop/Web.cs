@@ -21,7 +21,6 @@ namespace Nop.Web.Framework
     /// Marks the shop's admin actions. The shop's admin sign-in is not rebuilt here: this plain stand-in lets
     /// every request through.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false)]
     public class AdminAuthorizeAttribute : FilterAttribute, IAuthorizationFilter
     {
         public void OnAuthorization(AuthorizationContext filterContext)
@@ -37,7 +36,7 @@ namespace Nop.Web.Framework
             ResourceKey = resourceKey;
         }
 
-        public string ResourceKey { get; set; }
+        public string ResourceKey { get; }
 
         public override string DisplayName
         {
