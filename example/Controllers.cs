@@ -1,5 +1,5 @@
-// The shop's part of the example: the checkout, checkout-completed, admin configuration and admin order
-// pages that host the plug-in.
+// The shop's part of the example: the checkout, checkout-completed, admin configuration, plug-in list, log
+// and admin order pages that host the plug-in.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,7 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
+using Nop.Services.Stores;
 using Nop.Web.Framework.Controllers;
 
 namespace Sylebex.Example
@@ -131,20 +132,30 @@ namespace Sylebex.Example
         }
     }
 
-    /// <summary>The shop's admin pages: the plug-in's configuration, the shop's checkout setting, orders with refund and void.</summary>
+    /// <summary>
+    /// The shop's admin pages: the plug-in's configuration with the store scope, the shop's checkout setting, the
+    /// plug-in list, the log, orders with refund and void.
+    /// </summary>
     public class AdminController : Controller
     {
         private readonly IPaymentMethod _paymentMethod;
         private readonly IOrderService _orderService;
         private readonly ISettingService _settingService;
         private readonly Nop.Services.ShopData _shopData;
+        private readonly IStoreService _storeService;
+        private readonly IWorkContext _workContext;
+        private readonly IGenericAttributeService _genericAttributeService;
 
-        public AdminController(IPaymentMethod paymentMethod, IOrderService orderService, ISettingService settingService, Nop.Services.ShopData shopData)
+        public AdminController(IPaymentMethod paymentMethod, IOrderService orderService, ISettingService settingService, Nop.Services.ShopData shopData,
+            IStoreService storeService, IWorkContext workContext, IGenericAttributeService genericAttributeService)
         {
             this._paymentMethod = paymentMethod;
             this._orderService = orderService;
             this._settingService = settingService;
             this._shopData = shopData;
+            this._storeService = storeService;
+            this._workContext = workContext;
+            this._genericAttributeService = genericAttributeService;
         }
 
         [AcceptVerbs(HttpVerbs.Get | HttpVerbs.Post)]
@@ -155,7 +166,42 @@ namespace Sylebex.Example
             ViewBag.ConfigurationController = controller;
             ViewBag.ConfigurationRouteValues = routeValues;
             ViewBag.OrderSettings = _settingService.LoadSetting<OrderSettings>();
+            ViewBag.Stores = _storeService.GetAllStores();
+            ViewBag.StoreScope = this.GetActiveStoreScopeConfiguration(_storeService, _workContext);
             return View();
+        }
+
+        /// <summary>Chooses the store whose settings the configuration page edits: 0 for all stores.</summary>
+        [HttpPost]
+        public ActionResult StoreScope(int storeId = 0)
+        {
+            _genericAttributeService.SaveAttribute(_workContext.CurrentCustomer, SystemCustomerAttributeNames.AdminAreaStoreScopeConfiguration, storeId);
+            return RedirectToAction("Configure");
+        }
+
+        public ActionResult Plugins()
+        {
+            return View(_paymentMethod.PluginDescriptor);
+        }
+
+        [HttpPost]
+        public ActionResult Install()
+        {
+            _paymentMethod.Install();
+            return RedirectToAction("Plugins");
+        }
+
+        [HttpPost]
+        public ActionResult Uninstall()
+        {
+            _paymentMethod.Uninstall();
+            return RedirectToAction("Plugins");
+        }
+
+        public ActionResult Log()
+        {
+            lock (_shopData.Logs)
+                return View(_shopData.Logs.OrderByDescending(l => l.Id).ToList());
         }
 
         [HttpPost]

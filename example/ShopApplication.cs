@@ -1,5 +1,5 @@
 // The shop's part of the example: starts the stand-in's engine, MVC over its container, the routes, the
-// seed data in memory and the plug-in's install.
+// seed data in memory (two stores, the shop's own texts, a customer and a cart) and the plug-in's install.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,9 +11,11 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Stores;
 using Nop.Core.Infrastructure;
 using Nop.Services;
 using Nop.Services.Common;
+using Nop.Services.Localization;
 using Nop.Services.Payments;
 using Nop.Web.Framework.Mvc.Routes;
 
@@ -36,6 +38,18 @@ namespace Sylebex.Example
             routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Shop", action = "Checkout", id = UrlParameter.Optional });
 
             var data = engine.Container.Resolve<ShopData>();
+            data.Stores.Add(new Store { Id = 2 });
+            var localization = new LocalizationService(data);
+            localization.AddOrUpdateResource("Payment.CardholderName", "Cardholder name");
+            localization.AddOrUpdateResource("Payment.CardNumber", "Card number");
+            localization.AddOrUpdateResource("Payment.ExpirationDate", "Expiration date");
+            localization.AddOrUpdateResource("Payment.CardCode", "Card code");
+            localization.AddOrUpdateResource("Payment.CardholderName.Required", "Enter the cardholder's name.");
+            localization.AddOrUpdateResource("Payment.CardNumber.Wrong", "The card number is not valid.");
+            localization.AddOrUpdateResource("Payment.CardCode.Wrong", "The card code is not valid.");
+            localization.AddOrUpdateResource("Payment.ExpireMonth.Required", "Choose the expiry month.");
+            localization.AddOrUpdateResource("Payment.ExpireYear.Required", "Choose the expiry year.");
+            localization.AddOrUpdateResource("Admin.Plugins.Saved", "The settings are saved.");
             var customer = new Customer { Id = 1, Email = "ada@example.com" };
             customer.BillingAddress = new Address { Id = 1, FirstName = "Ada", LastName = "Lovelace", Email = customer.Email, PhoneNumber = "5550100" };
             customer.Addresses.Add(customer.BillingAddress);

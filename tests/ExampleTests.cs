@@ -25,10 +25,28 @@ namespace Sylebex.Plugin.Payment.Tests
             ConnectionString = File.ReadAllLines(Path.Combine(dir.FullName, "example", "App_Data", "Settings.txt"))
                 .Single(l => l.StartsWith("DataConnectionString:")).Substring("DataConnectionString:".Length).Trim();
 
-            var port = Shop.FreePort();
+            // Below the kernel's ephemeral ports, so that no outgoing connection holds the gateway's or FastCGI's port.
+            var random = new Random();
+            int port;
+            do port = random.Next(20000, 32000); while (!Enumerable.Range(port, 3).All(Free));
             Url = "http://127.0.0.1:" + port + "/";
             GatewayUrl = "http://127.0.0.1:" + (port + 1) + "/";
             Run(port.ToString());
+        }
+
+        private static bool Free(int port)
+        {
+            try
+            {
+                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
+            }
         }
 
         public string Url { get; }
@@ -77,12 +95,13 @@ namespace Sylebex.Plugin.Payment.Tests
             return _client.PostAsync(url, new FormUrlEncodedContent(form)).Result;
         }
 
-        private string Configure(bool force3D = true, bool use7Spikes = false, string endpoint = null)
+        private string Configure(bool force3D = true, bool use7Spikes = false, string endpoint = null, bool endpointForStore = false)
         {
             var form = new Dictionary<string, string>
             {
                 ["ApiUsername"] = "demo-merchant", ["ApiPassword"] = "demo-secret", ["ApiEndpoint"] = endpoint ?? _shop.GatewayUrl,
-                ["EnableInstallment"] = "true", ["Force3DSecure"] = force3D.ToString(), ["Use7SpikesIntegration"] = use7Spikes.ToString()
+                ["EnableInstallment"] = "true", ["Force3DSecure"] = force3D.ToString(), ["Use7SpikesIntegration"] = use7Spikes.ToString(),
+                ["ApiEndpoint_OverrideForStore"] = endpointForStore.ToString()
             };
             return Post("Admin/Configure", form).Content.ReadAsStringAsync().Result;
         }
@@ -126,7 +145,7 @@ namespace Sylebex.Plugin.Payment.Tests
             Assert.Contains("id=\"server-ip\"", page);
 
             var saved = Configure(endpoint: _shop.GatewayUrl + "?saved");
-            Assert.Contains("<p class=\"notice\">Admin.Plugins.Saved</p>", saved);
+            Assert.Contains("<p class=\"notice\">The settings are saved.</p>", saved);
             Assert.Contains("value=\"" + _shop.GatewayUrl + "?saved\"", Get("Admin/Configure"));
 
             var invalid = Configure(endpoint: "");
@@ -134,6 +153,42 @@ namespace Sylebex.Plugin.Payment.Tests
             Assert.DoesNotContain("class=\"notice\"", invalid);
             Assert.Contains("value=\"" + _shop.GatewayUrl + "?saved\"", Get("Admin/Configure"));
             Configure();
+        }
+
+        [Fact]
+        public void AdminConfiguration_ForOneStore_KeepsItsOwnEndpointWhileItsBoxIsTicked()
+        {
+            bool? Ticked(string page)
+            {
+                var box = Regex.Match(page, "<input [^>]*id=\"ApiEndpoint_OverrideForStore\"[^>]*>");
+                return box.Success ? box.Value.Contains("checked") : (bool?)null;
+            }
+
+            Configure();
+            Post("Admin/StoreScope", new Dictionary<string, string> { ["storeId"] = "2" });
+            try
+            {
+                Assert.Equal(false, Ticked(Get("Admin/Configure")));
+                Configure(endpoint: _shop.GatewayUrl + "?store2", endpointForStore: true);
+                var ownValue = Get("Admin/Configure");
+                Assert.Contains("value=\"" + _shop.GatewayUrl + "?store2\"", ownValue);
+                Assert.Equal(true, Ticked(ownValue));
+
+                Post("Admin/StoreScope", new Dictionary<string, string> { ["storeId"] = "0" });
+                var allStores = Get("Admin/Configure");
+                Assert.Contains("value=\"" + _shop.GatewayUrl + "\"", allStores);
+                Assert.Null(Ticked(allStores));
+
+                Post("Admin/StoreScope", new Dictionary<string, string> { ["storeId"] = "2" });
+                Configure(endpoint: _shop.GatewayUrl + "?store2");
+                var shared = Get("Admin/Configure");
+                Assert.Contains("value=\"" + _shop.GatewayUrl + "\"", shared);
+                Assert.Equal(false, Ticked(shared));
+            }
+            finally
+            {
+                Post("Admin/StoreScope", new Dictionary<string, string> { ["storeId"] = "0" });
+            }
         }
 
         [Fact]
