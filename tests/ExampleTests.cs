@@ -25,28 +25,11 @@ namespace Sylebex.Plugin.Payment.Tests
             ConnectionString = File.ReadAllLines(Path.Combine(dir.FullName, "example", "App_Data", "Settings.txt"))
                 .Single(l => l.StartsWith("DataConnectionString:")).Substring("DataConnectionString:".Length).Trim();
 
-            // Below the kernel's ephemeral ports, so that no outgoing connection holds the gateway's or FastCGI's port.
-            var random = new Random();
-            int port;
-            do port = random.Next(20000, 32000); while (!Enumerable.Range(port, 3).All(Free));
+            // The shop, the gateway replacement and FastCGI.
+            var port = Shop.FreePort(3);
             Url = "http://127.0.0.1:" + port + "/";
             GatewayUrl = "http://127.0.0.1:" + (port + 1) + "/";
             Run(port.ToString());
-        }
-
-        private static bool Free(int port)
-        {
-            try
-            {
-                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
-                probe.Start();
-                probe.Stop();
-                return true;
-            }
-            catch (System.Net.Sockets.SocketException)
-            {
-                return false;
-            }
         }
 
         public string Url { get; }

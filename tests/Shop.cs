@@ -63,14 +63,37 @@ namespace Sylebex.Plugin.Payment.Tests
             return EngineContext.Current.BeginRequestScope();
         }
 
-        /// <summary>A loopback port that nothing listens on now.</summary>
-        public static int FreePort()
+        private static readonly Random Ports = new Random();
+
+        /// <summary>
+        /// A loopback port that nothing listens on now, with the count - 1 ports after it free too. It lies below the
+        /// kernel's ephemeral ports, so that no outgoing connection holds it before its server binds it.
+        /// </summary>
+        public static int FreePort(int count = 1)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port;
+            do
+            {
+                lock (Ports)
+                    port = Ports.Next(20000, 32000);
+            }
+            while (!Enumerable.Range(port, count).All(Free));
             return port;
+        }
+
+        private static bool Free(int port)
+        {
+            try
+            {
+                var probe = new TcpListener(IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         /// <summary>The gateway replacement, started once on a free loopback port.</summary>
