@@ -58,13 +58,17 @@ namespace Sylebex.Example
         private ActionResult CheckoutPage(IList<string> errors)
         {
             var cart = Cart();
-            _paymentMethod.GetPaymentInfoRoute(out var action, out var controller, out var routeValues);
             ViewBag.Cart = cart;
             ViewBag.Total = _orderTotalCalculationService.GetShoppingCartTotal(cart);
             ViewBag.Errors = errors;
-            ViewBag.PaymentInfoAction = action;
-            ViewBag.PaymentInfoController = controller;
-            ViewBag.PaymentInfoRouteValues = routeValues;
+            // The shop offers only installed payment methods.
+            if (_paymentMethod.PluginDescriptor.Installed)
+            {
+                _paymentMethod.GetPaymentInfoRoute(out var action, out var controller, out var routeValues);
+                ViewBag.PaymentInfoAction = action;
+                ViewBag.PaymentInfoController = controller;
+                ViewBag.PaymentInfoRouteValues = routeValues;
+            }
             return View("Checkout");
         }
 
@@ -77,6 +81,8 @@ namespace Sylebex.Example
         [ActionName("Checkout")]
         public ActionResult PlaceOrder(FormCollection form)
         {
+            if (!_paymentMethod.PluginDescriptor.Installed)
+                return CheckoutPage(new List<string>());
             var paymentController = (BaseNopPaymentController)EngineContext.Current.Resolve(_paymentMethod.GetControllerType());
             var errors = paymentController.ValidatePaymentForm(form).ToList();
             if (errors.Any())
