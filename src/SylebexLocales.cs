@@ -92,7 +92,7 @@ namespace Sylebex.Plugin.Payment
                     { "Sylebex.Field.CashPaymentLocalizationResource.Hint","The resource that use to localize the cash-payment option" },
                     { "Sylebex.Field.EnableDebugging.Hint","Enable logging request/response to/from Sylebex to monitor the transaction for debugging purposes" },
                     { "Sylebex.Field.MerchantPayFees.Hint","If checked, the Merchant will pay the fees for the service, otherwise, the fees will be added to the order's total so that the customer will be them." },
-                    { "Sylebex.Field.ServerIP,Hint","The server's IP that host your E-Commerce website." },
+                    { "Sylebex.Field.ServerIP.Hint","The server's IP that host your E-Commerce website." },
                     { "Sylebex.InvalidResponse","Failed to process your request. Please try again." },
                     { "Sylebex.InvalidRequest","Invalid payment request" },
                     { "Sylebex.ServerError","Unexpected error occured" },

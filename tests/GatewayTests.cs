@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Web.Mvc;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
@@ -56,6 +58,18 @@ namespace Sylebex.Plugin.Payment.Tests
                 Assert.Equal("credit", card.Type);
                 Assert.Equal(new[] { 1, 3, 6 }, card.Installments.Select(i => i.Count));
                 Assert.Equal(0.025, card.Installments[1].Commission);
+            }
+            // A server culture whose decimal separator is a comma reads "2.5%" the same way.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (Shop.Request())
+                    Assert.Equal(0.025, ((CardInfo)((JsonResult)Shop.Controller().CardInfo("411111")).Data).Installments[1].Commission);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
             Shop.GatewaySettings(enableInstallment: false);
             using (Shop.Request())

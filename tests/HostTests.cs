@@ -52,6 +52,7 @@ namespace Sylebex.Plugin.Payment.Tests
                 Assert.Equal(new[] { "Payment.CardNumber.Wrong" }, controller.ValidatePaymentForm(CardForm(number: "4111111111111112")));
                 Assert.Equal(new[] { "Payment.CardCode.Wrong" }, controller.ValidatePaymentForm(CardForm(code: "12a")));
                 Assert.Equal(new[] { "Payment.CardholderName.Required" }, controller.ValidatePaymentForm(CardForm(name: " ")));
+                Assert.Equal(new[] { "Payment.CardholderName.Required" }, controller.ValidatePaymentForm(CardForm(name: null)));
             }
         }
 

@@ -28,6 +28,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Web;
 using System.Web.Mvc;
 
@@ -393,11 +394,11 @@ namespace Sylebex.Plugin.Payment.Controllers
             var validator = new PaymentInfoValidator(_localizationService);
             var model = new PaymentInfoModel()
             {
-                CardholderName = form["CardholderName"].Trim(),
-                CardNumber = form["CardNumber"].Trim(),
-                CardCode = form["CardCode"].Trim(),
-                ExpireMonth = form["ExpireMonth"].Trim(),
-                ExpireYear = form["ExpireYear"].Trim(),
+                CardholderName = form["CardholderName"]?.Trim(),
+                CardNumber = form["CardNumber"]?.Trim(),
+                CardCode = form["CardCode"]?.Trim(),
+                ExpireMonth = form["ExpireMonth"]?.Trim(),
+                ExpireYear = form["ExpireYear"]?.Trim(),
                 Bank = null,
                 Gateway = null,
                 Use3D = _sylebexSettings.Force3DSecure,
@@ -416,8 +417,8 @@ namespace Sylebex.Plugin.Payment.Controllers
                 int installment = 1;
                 if (!string.IsNullOrWhiteSpace(form["Installment"]) && int.TryParse(form["Installment"].Trim(), out installment)
                     ) model.Installment = installment;
-                model.Bank = form["Bank"].Trim();
-                model.Gateway = form["GateWay"].Trim();
+                model.Bank = form["Bank"]?.Trim();
+                model.Gateway = form["GateWay"]?.Trim();
             }
 
             var result = validator.Validate(model);
@@ -634,7 +635,7 @@ namespace Sylebex.Plugin.Payment.Controllers
         {
             string strHostName = Dns.GetHostName();
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
-            IPAddress addr = ipEntry.AddressList[0];
+            IPAddress addr = ipEntry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? ipEntry.AddressList[0];
             return addr.ToString();
         }
         #region Utilities

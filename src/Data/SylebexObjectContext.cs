@@ -98,10 +98,15 @@ namespace Sylebex.Plugin.Payment.Data
             // A null timeout keeps the provider default.
             if (timeout.HasValue)
                 Database.CommandTimeout = timeout;
-            var result = Database.ExecuteSqlCommand(sql, parameters);
-            // This is skipped if the command throws, leaving the changed timeout in place.
-            Database.CommandTimeout = previousTimeout;
-            return result;
+            try
+            {
+                return Database.ExecuteSqlCommand(sql, parameters);
+            }
+            finally
+            {
+                // Also when the command throws, so the changed timeout does not stay in place.
+                Database.CommandTimeout = previousTimeout;
+            }
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.IO;
 using System.Text;
+using System.Globalization;
 using System.Web;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -126,7 +127,7 @@ namespace Sylebex.Plugin.Payment.Services
                                 continue;
                             // The API sends commission as a percent string. For example, "2.5%"
                             // becomes 0.025, rounded to 6 decimals.
-                            double commission = double.Parse(Convert.ToString(i.commission).Replace("%", "")) / 100;
+                            double commission = double.Parse(Convert.ToString(i.commission).Replace("%", ""), CultureInfo.InvariantCulture) / 100;
                             InstallmentItem item = new InstallmentItem();
                             item.Count = Convert.ToInt32(i.count);
                             item.Commission = Math.Round(commission, 6);                            
@@ -484,9 +485,12 @@ namespace Sylebex.Plugin.Payment.Services
                 {
                     // An HTTP error status still carries a JSON body from the API, so it is read
                     // and parsed like a normal reply. e.Response is null when there is no response
-                    // at all, such as a DNS or connection failure, and that case ends in a
-                    // NullReferenceException.
-                    raw = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                    // at all, such as a DNS or connection failure, and that error is passed on.
+                    if (e.Response == null)
+                        throw;
+                    using (var errorResponse = e.Response)
+                    using (var reader = new StreamReader(errorResponse.GetResponseStream()))
+                        raw = reader.ReadToEnd();
                 }
                 var response = SylebexResponse.Parse(raw);
                 // 3-D Secure replies are not written to the debug log.
@@ -542,9 +546,9 @@ namespace Sylebex.Plugin.Payment.Services
             byte[] byteKey = Encoding.UTF8.GetBytes(password);
             byte[] byteValue = Encoding.UTF8.GetBytes(hashString.ToString());
 
-            var hmacsha1 = new HMACSHA1(byteKey);
-
-            var mlhash = hmacsha1.ComputeHash(byteValue);
+            byte[] mlhash;
+            using (var hmacsha1 = new HMACSHA1(byteKey))
+                mlhash = hmacsha1.ComputeHash(byteValue);
 
             var result = BitConverter.ToString(mlhash);
 

@@ -106,9 +106,9 @@ namespace Sylebex.Plugin.Payment.Services
                         ignoreRewardPonts, usePaymentMethodAdditionalFee = false);
 
                     decimal paymentMethodAdditionalFee = _paymentService.GetAdditionalHandlingFee(cart, customerSystemName);
-                    // The false argument asks for the fee with tax included, for the current
-                    // customer.
-                    decimal paymentMethodAdditionalFeeWithTax = _taxService.GetPaymentMethodAdditionalFee(paymentMethodAdditionalFee, false, customer);
+                    // The true argument asks for the fee with tax included, for the current
+                    // customer, as the base total above holds neither the fee nor its tax.
+                    decimal paymentMethodAdditionalFeeWithTax = _taxService.GetPaymentMethodAdditionalFee(paymentMethodAdditionalFee, true, customer);
 
                     // A null base total stays null after the addition, so no total is produced
                     // when the base cannot compute one.

@@ -11,30 +11,30 @@ namespace Sylebex.Plugin.Payment.Validators
         public PaymentInfoValidator(ILocalizationService localizationService)
         {
             // Each rule trims the value, so whitespace-only input fails NotEmpty; a null property
-            // throws before the rule can report it.
-            RuleFor(x => x.CardholderName.Trim())
+            // reads as empty.
+            RuleFor(x => (x.CardholderName ?? "").Trim())
              .NotEmpty()
              .WithMessage(localizationService.GetResource("Payment.CardholderName.Required"))
              .OverridePropertyName("CardholderName");
 
             // OverridePropertyName ties each message to the form field, because a trimmed
             // expression has no property name of its own.
-            RuleFor(x => x.CardNumber.Trim())
+            RuleFor(x => (x.CardNumber ?? "").Trim())
                 .IsCreditCard()
                 .WithMessage(localizationService.GetResource("Payment.CardNumber.Wrong"))
                 .OverridePropertyName("CardNumber");
 
-            RuleFor(x => x.CardCode.Trim())
+            RuleFor(x => (x.CardCode ?? "").Trim())
                 .Matches("^[0-9]{3,4}$")
                 .WithMessage(localizationService.GetResource("Payment.CardCode.Wrong"))
                 .OverridePropertyName("CardCode");
 
-            RuleFor(x => x.ExpireMonth.Trim())
+            RuleFor(x => (x.ExpireMonth ?? "").Trim())
                 .NotEmpty()
                 .WithMessage(localizationService.GetResource("Payment.ExpireMonth.Required"))
                 .OverridePropertyName("ExpireMonth");
 
-            RuleFor(x => x.ExpireYear.Trim())
+            RuleFor(x => (x.ExpireYear ?? "").Trim())
                 .NotEmpty()
                 .WithMessage(localizationService.GetResource("Payment.ExpireYear.Required"))
                 .OverridePropertyName("ExpireYear");
