@@ -234,11 +234,11 @@ namespace Sylebex.Plugin.Payment
             // redirect.
             if (_orderSettings.OnePageCheckoutEnabled)
             {
-                object objResponse = new { redirecturl = returnUrl.ToString() };
+                object objResponse = new { redirecturl = returnUrl };
                 // With this integration the reply is marked as an error, so the checkout script
                 // follows the redirect URL rather than finishing normally.
                 if (_sylebexSettings.Use7SpikesIntegration)
-                    objResponse = new { error = true, redirecturl = returnUrl.ToString() };
+                    objResponse = new { error = true, redirecturl = returnUrl };
                 // The order stays pending until the 3-D Secure result comes back.
                 postProcessPaymentRequest.Order.OrderStatus = OrderStatus.Pending;
                 var serializer = new JavaScriptSerializer();
@@ -261,8 +261,8 @@ namespace Sylebex.Plugin.Payment
             var result = new ProcessPaymentResult();
             var customer = _customerService.GetCustomerById(processPaymentRequest.CustomerId);
             if (customer == null) throw new Exception(_localizationService.GetResource("Sylebex.Customer.Null"));
-            string firstName = customer.GetAttribute<string>(Nop.Core.Domain.Customers.SystemCustomerAttributeNames.FirstName);
-            string lastName = customer.GetAttribute<string>(Nop.Core.Domain.Customers.SystemCustomerAttributeNames.LastName);
+            string firstName = customer.GetAttribute<string>(SystemCustomerAttributeNames.FirstName);
+            string lastName = customer.GetAttribute<string>(SystemCustomerAttributeNames.LastName);
             // This needs at least one saved address, or ElementAt throws; blank values from the
             // customer record are then filled from the billing address.
             string phoneNumber = customer.Addresses.ElementAt(0).PhoneNumber;
@@ -345,46 +345,46 @@ namespace Sylebex.Plugin.Payment
             result.NewPaymentStatus = PaymentStatus.Pending;
             try
             {
-                var response3d = requires3dSecure ? _sylebexApiService.Pay3D(request) : _sylebexApiService.Pay(request);
+                var response = requires3dSecure ? _sylebexApiService.Pay3D(request) : _sylebexApiService.Pay(request);
                 // A 3-D Secure reply carries HTML for the bank's page. Only the masked card number
                 // is kept in the saved request, and the payment finishes after the redirect.
-                if (requires3dSecure && response3d.Success && response3d.Is3DResponse)
+                if (requires3dSecure && response.Success && response.Is3DResponse)
                 {
                     processPaymentRequest.CreditCardNumber = _paymentService.GetMaskedCreditCardNumber(processPaymentRequest.CreditCardNumber);
 
-                    SylebexHelper.Save3DRedirctResponse(response3d.Html);
+                    SylebexHelper.Save3DRedirctResponse(response.Html);
                     SylebexHelper.Save3DPaymentRequest(processPaymentRequest);
                     return result;
                 }
 
-                if (response3d.Success)
+                if (response.Success)
                 {
                     var card = _sylebexApiService.GetCardInfo(binNumber);
                     // The bank code from the payment response wins; the BIN lookup is only the
                     // fallback.
-                    var bankCode = response3d.BankCode ?? card.BankCode;
+                    var bankCode = response.BankCode ?? card.BankCode;
 
                     processPaymentRequest.SetBank(bankCode);
-                    result.CaptureTransactionId = response3d.TransactionId;
-                    result.CaptureTransactionResult = response3d.Message;
+                    result.CaptureTransactionId = response.TransactionId;
+                    result.CaptureTransactionResult = response.Message;
                     result.NewPaymentStatus = PaymentStatus.Paid;
 
                     _sylebexService.SavePaymentInfo(new PaymentInfo()
                     {
                         OrderGuid = processPaymentRequest.OrderGuid,
-                        Amount = response3d.Amount,
+                        Amount = response.Amount,
                         BankCode = bankCode,
                         CardIssuer = card.Issuer,
                         CardNetwork = card.Network,
                         CardBankCode = card.BankCode,
                         Comission = _sylebexApiService.GetPaymentInfo<decimal>(PaymentSessionField.Comission),
                         Fees = _sylebexApiService.GetPaymentInfo<decimal>(PaymentSessionField.Fees),
-                        Installment = response3d.Installment,
+                        Installment = response.Installment,
                         Is3D = false,
-                        Transaction = response3d.TransactionId,
-                        CurrencyRate = response3d.ExchangeRate,
-                        SourceCurrency = response3d.Currency,
-                        TargetCurrency = response3d.ExcahngeCurrency,
+                        Transaction = response.TransactionId,
+                        CurrencyRate = response.ExchangeRate,
+                        SourceCurrency = response.Currency,
+                        TargetCurrency = response.ExcahngeCurrency,
                         CreatedOn = DateTime.Now
                     });
                     // Cached and session payment data are cleared only after success, so a failed
@@ -394,7 +394,7 @@ namespace Sylebex.Plugin.Payment
                 }
                 else
                 {
-                    result.AddError(response3d.Message);
+                    result.AddError(response.Message);
                 }
             }
             catch (ArgumentNullException ex)
@@ -431,10 +431,10 @@ namespace Sylebex.Plugin.Payment
                 var response = _sylebexApiService.Refund(transactionID, refundPaymentRequest.AmountToRefund);
                 // Any refund equal to or above the order total counts as a full refund; anything
                 // less is partial.
-                var is_full_refund = refundPaymentRequest.AmountToRefund >= refundPaymentRequest.Order.OrderTotal;
+                var isFullRefund = refundPaymentRequest.AmountToRefund >= refundPaymentRequest.Order.OrderTotal;
                 if (response.Success)
                 {
-                    result.NewPaymentStatus = is_full_refund ? PaymentStatus.Refunded : PaymentStatus.PartiallyRefunded;
+                    result.NewPaymentStatus = isFullRefund ? PaymentStatus.Refunded : PaymentStatus.PartiallyRefunded;
                     order.OrderNotes.Add(new OrderNote()
                     {
                         OrderId = order.Id,
@@ -482,11 +482,11 @@ namespace Sylebex.Plugin.Payment
             var result = new VoidPaymentResult();
 
             // The cancel call is given the capture transaction id of the order.
-            var orderGuid = voidPaymentRequest.Order.CaptureTransactionId;
+            var transactionId = voidPaymentRequest.Order.CaptureTransactionId;
 
             try
             {
-                var response = _sylebexApiService.Cancel(orderGuid);
+                var response = _sylebexApiService.Cancel(transactionId);
                 if (response.Success)
                 {
                     result.NewPaymentStatus = PaymentStatus.Voided;
