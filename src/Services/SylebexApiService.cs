@@ -74,7 +74,6 @@ namespace Sylebex.Plugin.Payment.Services
                 HttpContext.Current.Session[typeof(SylebexApiService).Name] = cache;
             }
 
-            var timestamp = cache["Timestamp"];
             // The acquire result is stored even when it is null or empty, so a failed lookup is
             // never retried during the session.
             if (!cache.ContainsKey(key))
@@ -88,7 +87,6 @@ namespace Sylebex.Plugin.Payment.Services
         /// </summary>
         public void ClearCache()
         {
-            var cache = HttpContext.Current.Session[typeof(SylebexApiService).Name];
             // Dropping the whole dictionary also removes "PaymentInfo", so the session payment
             // state is lost together with the lookup caches.
             HttpContext.Current.Session[typeof(SylebexApiService).Name] = null;
@@ -546,11 +544,11 @@ namespace Sylebex.Plugin.Payment.Services
             byte[] byteKey = Encoding.UTF8.GetBytes(password);
             byte[] byteValue = Encoding.UTF8.GetBytes(hashString.ToString());
 
-            byte[] mlhash;
+            byte[] hashBytes;
             using (var hmacsha1 = new HMACSHA1(byteKey))
-                mlhash = hmacsha1.ComputeHash(byteValue);
+                hashBytes = hmacsha1.ComputeHash(byteValue);
 
-            var result = BitConverter.ToString(mlhash);
+            var result = BitConverter.ToString(hashBytes);
 
             return result.Replace("-", "").ToLower();
         }
@@ -564,8 +562,6 @@ namespace Sylebex.Plugin.Payment.Services
         {
             // Card number and CVC are masked in the log. A number of up to 4 characters is logged
             // as is.
-            var collection = new NameValueCollection(request);
-
             var data = request.AllKeys
                 .Select(x =>
                 {
