@@ -232,8 +232,7 @@ namespace Sylebex.Plugin.Payment.Controllers
             object ret;
             int installment = 1;
             string bankCode = null;
-            decimal comission;
-            comission = default(decimal);
+            decimal comission = default(decimal);
 
             try
             {
@@ -249,11 +248,11 @@ namespace Sylebex.Plugin.Payment.Controllers
                 _sylebexApiService.SetPaymentInfo(PaymentSessionField.Bin, bin);
                 _sylebexApiService.SetPaymentInfo(PaymentSessionField.Installment, installment);
                 _sylebexApiService.SetPaymentInfo(PaymentSessionField.Comission, comission);
-                ret = new { success = true, error = ("") };
+                ret = new { success = true, error = "" };
             }
             catch (Exception)
             {
-                ret = new { success = false, error = ("") };
+                ret = new { success = false, error = "" };
             }
 
             return Json(ret, JsonRequestBehavior.AllowGet);
@@ -265,17 +264,11 @@ namespace Sylebex.Plugin.Payment.Controllers
         protected decimal GetOrderTotal(bool withComission, bool convertCurrency)
         {
             decimal? total = 0;
-            try
-            {
-                var workingCurrency = _workContext.WorkingCurrency;
-                var cart = _workContext.CurrentCustomer.ShoppingCartItems.Where(sci => sci.ShoppingCartType == ShoppingCartType.ShoppingCart).ToList();
-                total = _orderTotalCalculationService.GetShoppingCartTotal(cart, false, withComission);
-                if (total.HasValue && convertCurrency)
-                    total = _currencyService.ConvertFromPrimaryStoreCurrency(total.Value, workingCurrency);
-            }
-            finally
-            {
-            }
+            var workingCurrency = _workContext.WorkingCurrency;
+            var cart = _workContext.CurrentCustomer.ShoppingCartItems.Where(sci => sci.ShoppingCartType == ShoppingCartType.ShoppingCart).ToList();
+            total = _orderTotalCalculationService.GetShoppingCartTotal(cart, false, withComission);
+            if (total.HasValue && convertCurrency)
+                total = _currencyService.ConvertFromPrimaryStoreCurrency(total.Value, workingCurrency);
 
             return total ?? decimal.Zero;
         }
@@ -337,7 +330,7 @@ namespace Sylebex.Plugin.Payment.Controllers
 
             if (!string.IsNullOrEmpty(form["Installment"])) int.TryParse(form["Installment"], out inst);
 
-            if (!string.IsNullOrEmpty(form["Use3D"])) bool.TryParse(form["use3D"].ToString().Split(',')[0], out use3D);
+            if (!string.IsNullOrEmpty(form["Use3D"])) bool.TryParse(form["use3D"].Split(',')[0], out use3D);
 
             var paymentRequest = new ProcessPaymentRequest
             {
@@ -383,14 +376,6 @@ namespace Sylebex.Plugin.Payment.Controllers
         [NonAction]
         public ValidationResult ValidateSylebexForm(FormCollection form)
         {
-            var warnings = new List<string>();
-
-            int storeScope = this.GetActiveStoreScopeConfiguration(_storeService, _workContext);
-
-            var settings = _settingService.LoadSetting<SylebexSettings>(storeScope);
-
-
-
             var validator = new PaymentInfoValidator(_localizationService);
             var model = new PaymentInfoModel()
             {
@@ -450,7 +435,7 @@ namespace Sylebex.Plugin.Payment.Controllers
 
             bool success = false;
             int installment = 0;
-            System.Guid orderGuid = Guid.Empty;
+            Guid orderGuid = Guid.Empty;
             DateTime transactionTime = DateTime.Now;
 
             string type = values["type"];
