@@ -25,7 +25,7 @@ namespace Sylebex.Plugin.Payment.Services.Data
         public static SylebexResponse Parse(string response)
         {
             // Defaults apply when fields are absent: Status stays "Ok" on every reply that parses.
-            var SylebexResponse = new SylebexResponse
+            var result = new SylebexResponse
             {
                 RawContent = response,
                 Time = DateTime.Now,
@@ -38,19 +38,19 @@ namespace Sylebex.Plugin.Payment.Services.Data
             try
             {
                 dynamic objResponse = JsonConvert.DeserializeObject(response);
-                SylebexResponse.JsonObject = objResponse;
+                result.JsonObject = objResponse;
 
                 // A missing status counts as failure, so a reply without it is never treated as
                 // paid.
-                SylebexResponse.Success = objResponse.status != null ? Convert.ToBoolean(objResponse.status) : false;
-                SylebexResponse.Message = objResponse.ErrorMSG == null ? null : objResponse.ErrorMSG.ToString();
-                SylebexResponse.ErrorCode = objResponse.ErrorCode == null ? null : objResponse.ErrorCode.ToString();
+                result.Success = objResponse.status != null ? Convert.ToBoolean(objResponse.status) : false;
+                result.Message = objResponse.ErrorMSG == null ? null : objResponse.ErrorMSG.ToString();
+                result.ErrorCode = objResponse.ErrorCode == null ? null : objResponse.ErrorCode.ToString();
 
 
-                SylebexResponse.TransactionId = objResponse.transaction_id == null ? null : objResponse.transaction_id.ToString();
-                SylebexResponse.Html = objResponse.html == null ? null : objResponse.html.ToString();
+                result.TransactionId = objResponse.transaction_id == null ? null : objResponse.transaction_id.ToString();
+                result.Html = objResponse.html == null ? null : objResponse.html.ToString();
                 // A non-null html field marks a 3-D Secure reply, even when its text is empty.
-                SylebexResponse.Is3DResponse = SylebexResponse.Html != null;
+                result.Is3DResponse = result.Html != null;
 
                 // Time keeps the local parse time unless the reply carries a time in exact
                 // "dd-MM-yyyy HH:mm:ss" form, e.g. "05-03-2020 14:07:09"; any other form is
@@ -59,7 +59,7 @@ namespace Sylebex.Plugin.Payment.Services.Data
                 {
                     try
                     {
-                        SylebexResponse.Time = DateTime.ParseExact(objResponse.time.ToString(), "dd-MM-yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                        result.Time = DateTime.ParseExact(objResponse.time.ToString(), "dd-MM-yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch(Exception)
                     {
@@ -69,13 +69,13 @@ namespace Sylebex.Plugin.Payment.Services.Data
             }
             catch (Exception ex)
             {
-                SylebexResponse.Success = false;
-                SylebexResponse.Status = "Error";
-                SylebexResponse.Message = ex.Message;
-                SylebexResponse.ErrorCode = "0";
+                result.Success = false;
+                result.Status = "Error";
+                result.Message = ex.Message;
+                result.ErrorCode = "0";
             }
 
-            return SylebexResponse;
+            return result;
         }
     }
 }
