@@ -29,7 +29,7 @@ namespace Sylebex.Plugin.Payment.Services.Data
         /// of the whole reply.
         /// </summary>
         [JsonProperty(propertyName: "three_d")]
-        public int Td { get; set; }
+        public int ThreeD { get; set; }
         [JsonProperty(propertyName: "mother_conversation_id")]
         public string MotherConversationId { get; set; }
     }
