@@ -78,10 +78,10 @@ namespace Sylebex.Plugin.Payment.Models
 
                 // Without a display locale only the listed codes map to a symbol; any other code,
                 // such as "USD", falls back to the code itself.
-                var override_cultures = new[] {
+                var overrideCultures = new[] {
                     new[] {"EUR", "€" },
                 };
-                foreach (var oc in override_cultures)
+                foreach (var oc in overrideCultures)
                     if (oc[0] == Currency.CurrencyCode) return oc[1];
 
                 return Currency.CurrencyCode;
