@@ -96,14 +96,13 @@ namespace Sylebex.Plugin.Payment.Services
 				);
                 // When the caller passes usePaymentMethodAdditionalFee as false, the fee is left
                 // out entirely, as the base method would do.
-                if (customerSystemName == "Sylebex.Plugin.Payment" && usePaymentMethodAdditionalFee)
+                if (customerSystemName == SylebexHelper.PAYMENT_METHOD_NAME && usePaymentMethodAdditionalFee)
                 {
                     // The base total is computed with the fee turned off, so adding it below
-                    // counts it once and not twice. The assignment inside the argument list also
-                    // sets the local parameter to false, but nothing reads it afterwards.
+                    // counts it once and not twice.
                     decimal? subtotal = base.GetShoppingCartTotal(cart, out discountAmount, out appliedDiscount,
                         out appliedGiftCards, out redeemedRewardPoints, out redeemedRewardPointsAmount,
-                        ignoreRewardPonts, usePaymentMethodAdditionalFee = false);
+                        ignoreRewardPonts, false);
 
                     decimal paymentMethodAdditionalFee = _paymentService.GetAdditionalHandlingFee(cart, customerSystemName);
                     // The true argument asks for the fee with tax included, for the current
