@@ -39,8 +39,8 @@ namespace Sylebex.Plugin.Payment.Validators
                 .WithMessage(localizationService.GetResource("Payment.ExpireYear.Required"))
                 .OverridePropertyName("ExpireYear");
 
-            // This is a string comparison, not a numeric one, so "10" counts as less than "1" and
-            // fails.
+            // This is a string comparison, not a numeric one: "0" sorts before "1" and fails, while
+            // "10" sorts after it and passes.
             RuleFor(x => x.Installment.ToString().Trim())
                   .GreaterThanOrEqualTo("1")
                   .WithMessage(localizationService.GetResource("Sylebex.Installments.Invalid"))
