@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Sylebex.Plugin.Payment.Tests
 {
-    /// <summary>The plug-in's jobs that talk to the gateway replacement.</summary>
+    /// <summary>The plug-in's tasks that talk to the gateway replacement.</summary>
     public class GatewayTests
     {
         /// <summary>The custom values of a payment request are keyed by the resources' texts.</summary>

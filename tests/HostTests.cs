@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Sylebex.Plugin.Payment.Tests
 {
-    /// <summary>The plug-in's jobs that run inside the shop without the gateway.</summary>
+    /// <summary>The plug-in's tasks that run inside the shop without the gateway.</summary>
     public class HostTests
     {
         private static decimal CartTotal(string selectedMethod, bool merchantPayFees)

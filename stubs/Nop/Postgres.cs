@@ -1,7 +1,7 @@
 // Stand-in EF6 provider for PostgreSQL over Npgsql (no EF6 provider for PostgreSQL is served): a provider
-// manifest for the column types that the plug-in's entity uses, SQL for the command trees that its jobs
+// manifest for the column types that the plug-in's entity uses, SQL for the command trees that its calls
 // produce (a filtered query with a limit, an insert returning the key, an update), values always as
-// parameters, and the CREATE TABLE script. It does nothing more than these jobs need.
+// parameters, and the CREATE TABLE script. It does nothing more than the plug-in needs.
 using System;
 using System.Data.Common;
 using System.Data.Entity;
@@ -169,7 +169,7 @@ namespace Nop.Data
         }
     }
 
-    /// <summary>SQL for the command trees that the jobs produce; every constant becomes a parameter.</summary>
+    /// <summary>SQL for the command trees that the plug-in produces; every constant becomes a parameter.</summary>
     internal class SqlGenerator
     {
         private readonly NpgsqlCommand _command;
