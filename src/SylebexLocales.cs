@@ -39,7 +39,7 @@ namespace Sylebex.Plugin.Payment
             {
                 // Keys are the names the views and code look up; renaming one here leaves its old
                 // text in place and the new key unset until reinstall.
-                var collection = new Dictionary<string, string>
+                return new Dictionary<string, string>
                 {
                     { "Sylebex.AmountPerMonth","Amount / Month" },
                     { "Sylebex.InstallmentCount","Count" },
@@ -103,8 +103,6 @@ namespace Sylebex.Plugin.Payment
                     { "Sylebex.RedundFiled","Refund Transaction fialed. Code: {0}, Amount: {1}, Error: '{2}', Transaction ID: '{3}'" },
                     { "Sylebex.ConflictIn3DSecure","Sorry, it looks that something wrong happend. We think you are safe but it is better to double check with us. Please contact us soon." }
                 };
-
-                return collection;
             }
         }
     }

@@ -217,8 +217,7 @@ namespace Sylebex.Plugin.Payment
             // The cart total is taken without the payment method fee, so the fee is not charged on
             // itself.
             decimal subTotal = _orderTotalCalculationService.GetShoppingCartTotal(cart, false, false).Value;
-            decimal fee = SylebexHelper.ToDecimal(subTotal * comission);
-            return fee;
+            return SylebexHelper.ToDecimal(subTotal * comission);
         }
 
         public void PostProcessPayment(PostProcessPaymentRequest postProcessPaymentRequest)
@@ -515,8 +514,7 @@ namespace Sylebex.Plugin.Payment
 
         public ProcessPaymentResult ProcessRecurringPayment(ProcessPaymentRequest processPaymentRequest)
         {
-            var result = new ProcessPaymentResult();
-            return result;
+            return new ProcessPaymentResult();
         }
 
         public Type GetControllerType()

@@ -406,8 +406,7 @@ namespace Sylebex.Plugin.Payment.Controllers
                 model.Gateway = form["GateWay"]?.Trim();
             }
 
-            var result = validator.Validate(model);
-            return result;
+            return validator.Validate(model);
         }
 
         #endregion

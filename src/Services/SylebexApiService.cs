@@ -104,7 +104,7 @@ namespace Sylebex.Plugin.Payment.Services
             bool enableInstallment = _sylebexSettings.EnableInstallment;
             // The key includes the installment setting, so turning that setting on or off does not
             // return a list cached under the other mode.
-            var obj = GetFromCache(String.Format("CardInfo_{0}_{1}", bin, enableInstallment), () =>
+            return GetFromCache(String.Format("CardInfo_{0}_{1}", bin, enableInstallment), () =>
                 {
                     var parameters = new NameValueCollection();
                     parameters.Add("bin", bin);
@@ -147,7 +147,6 @@ namespace Sylebex.Plugin.Payment.Services
                     }
                     return cardInfo;
                 });
-            return obj;
         }
 
         /// <summary>Return all banks information
@@ -155,7 +154,7 @@ namespace Sylebex.Plugin.Payment.Services
         /// <returns>banks</returns>
         public IList<BankInfo> GetAllBank()
         {
-            var list = GetFromCache("Banks", () =>
+            return GetFromCache("Banks", () =>
                 {
                     var result = new List<BankInfo>();
                     var parameters = new NameValueCollection();
@@ -196,7 +195,6 @@ namespace Sylebex.Plugin.Payment.Services
 
                     return result;
                 });
-            return list;
         }
 
         /// <summary>Return bank by bank code
@@ -220,8 +218,7 @@ namespace Sylebex.Plugin.Payment.Services
         public BankInfo GetBankByBin(string bin)
         {
             var cardInfo = GetCardInfo(bin);
-            var result = GetBankByCode(cardInfo.BankCode);
-            return result;
+            return GetBankByCode(cardInfo.BankCode);
         }
 
         /// <summary>Return installment information by bin, installment count and amount
@@ -281,7 +278,7 @@ namespace Sylebex.Plugin.Payment.Services
         /// <returns>default bank</returns>
         public DefaultBankInfo GetDefaultBankInfo(string bin, int installmentCount)
         {
-            var info = GetFromCache(String.Format("DefaultBank_{0}_{1}", bin, installmentCount), () =>
+            return GetFromCache(String.Format("DefaultBank_{0}_{1}", bin, installmentCount), () =>
                 {
                     var result = new DefaultBankInfo
                         {
@@ -292,7 +289,6 @@ namespace Sylebex.Plugin.Payment.Services
                     result.Comission = installmentInfo.Commission;
                     return result;
                 });
-            return info;
         }
 
         /// <summary>
@@ -304,8 +300,7 @@ namespace Sylebex.Plugin.Payment.Services
         {
             var data = request.ToNameValueCollection(false);
             var response = SendRequest("Sale", data);
-            var result = new SylebexPaymentResponse(response);
-            return result;
+            return new SylebexPaymentResponse(response);
         }
 
         /// <summary>
@@ -354,8 +349,7 @@ namespace Sylebex.Plugin.Payment.Services
             var data = new NameValueCollection();
             data.Add("total", total);
             data.Add("transaction_id", transaction);
-            var response = SendRequest("Return", data);
-            return response;
+            return SendRequest("Return", data);
         }
 
         /// <summary>
@@ -370,8 +364,7 @@ namespace Sylebex.Plugin.Payment.Services
 
             var data = new NameValueCollection();
             data.Add("transaction_id", transaction);
-            var response = SendRequest("Cancel", data);
-            return response;
+            return SendRequest("Cancel", data);
         }
 
         /// <summary>Clear payment information
