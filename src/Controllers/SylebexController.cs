@@ -263,10 +263,9 @@ namespace Sylebex.Plugin.Payment.Controllers
 
         protected decimal GetOrderTotal(bool withComission, bool convertCurrency)
         {
-            decimal? total = 0;
             var workingCurrency = _workContext.WorkingCurrency;
             var cart = _workContext.CurrentCustomer.ShoppingCartItems.Where(sci => sci.ShoppingCartType == ShoppingCartType.ShoppingCart).ToList();
-            total = _orderTotalCalculationService.GetShoppingCartTotal(cart, false, withComission);
+            decimal? total = _orderTotalCalculationService.GetShoppingCartTotal(cart, false, withComission);
             if (total.HasValue && convertCurrency)
                 total = _currencyService.ConvertFromPrimaryStoreCurrency(total.Value, workingCurrency);
 
